@@ -127,6 +127,47 @@ namespace UpdateHlp
 		}
 		#endregion
 
+		/// <summary>
+		/// 应用程序的主入口点。
+		/// </summary>
+		[STAThread]
+		static void Main()
+		{
+			Application.Run(new Form1());
+		}
+
+		//窗体第一次激活时更新，完成后关闭；
+		private void Form1_Activated(object sender, System.EventArgs e)
+		{
+			if(first)
+			{
+				first=false;
+				Application.DoEvents();
+				Update();
+				Close();
+			}
+		}
+
+		//下载一个文件到当前目录，失败返回0；
+		private int DownTheFile(string fileName)
+		{
+			myStringWebResource=remoteUri+fileName;
+			lbFileName.Text=fileName;
+			lbFileName.Refresh();
+			using(System.Net.WebClient myWebClient=new System.Net.WebClient())
+			{
+				try
+				{
+					myWebClient.DownloadFile(myStringWebResource,fileName);
+				}
+				catch(System.Net.WebException)
+				{
+					return 0;
+				}
+			}
+			return 1;
+		}
+
 		//下载文件;
 		private bool Update()
 		{
