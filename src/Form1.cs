@@ -224,6 +224,10 @@ namespace UpdateHlp
 					{
 						lBFiles.SelectedIndex=i;
 						string sj=lBFiles.SelectedItem.ToString();
+						if(sj.IndexOf(" ")<0)//没有空格的行（如本地列表为空时的首行）不是文件
+						{
+							continue;
+						}
 						string aj=sj.Substring(0,sj.IndexOf(" "));
 
 						if(aj.ToLower()!="updatehlp.exe")

@@ -75,6 +75,13 @@ def test_update_downloads_changed_files(tmp_path, display):
     assert not (prog / "WebUpdate.txt").exists()
 
 
+def test_empty_local_list_downloads_all(tmp_path, display):
+    new = HEADER + "\na.dll 2\n"
+    prog = run(tmp_path, display, {"WebUpdate.txt": new, "a.dll": "new a"}, {"AutoUpdate.ini": "", "a.dll": "old a"})
+    assert (prog / "a.dll").read_text() == "new a"
+    assert (prog / "AutoUpdate.ini").read_text() == new
+
+
 def test_nothing_to_update(tmp_path, display):
     prog = run(tmp_path, display, {"WebUpdate.txt": OLD, "a.dll": "new a"}, {"AutoUpdate.ini": OLD, "a.dll": "old a"})
     assert (prog / "a.dll").read_text() == "old a"
