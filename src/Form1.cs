@@ -223,16 +223,16 @@ namespace UpdateHlp
 					for(int i=0;i<lBFiles.Items.Count;i++)
 					{
 						lBFiles.SelectedIndex=i;
-						string sj=lBFiles.SelectedItem.ToString();
-						if(sj.IndexOf(" ")<0)//没有空格的行（如本地列表为空时的首行）不是文件
+						string sFileLine=lBFiles.SelectedItem.ToString();
+						if(sFileLine.IndexOf(" ")<0)//没有空格的行（如本地列表为空时的首行）不是文件
 						{
 							continue;
 						}
-						string aj=sj.Substring(0,sj.IndexOf(" "));
+						string sFileName=sFileLine.Substring(0,sFileLine.IndexOf(" "));
 
-						if(aj.ToLower()!="updatehlp.exe")
+						if(sFileName.ToLower()!="updatehlp.exe")
 						{
-						   if(DownTheFile(aj)==0)
+						   if(DownTheFile(sFileName)==0)
 						   {
 							  MessageBox.Show("文件传输过程出错，更新失败！");
 							  return false;
